@@ -1,5 +1,7 @@
 using System;
 using System.Diagnostics;
+using System.IO;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace KOPYALA
@@ -33,7 +35,7 @@ namespace KOPYALA
             // the same session only shows the message and exits.
             using (new System.Threading.Mutex(true, "Local\\KOPYALA_TEK_ORNEK", out yeni))
             {
-                if (!yeni)
+                if (!yeni || !MonoTekOrnek())
                 {
                     System.Windows.Forms.MessageBox.Show("KOPYALA zaten açık.\nSaat çubuğunun yanındaki bildirim alanından (^) açabilirsiniz.",
                         "KOPYALA", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -44,5 +46,17 @@ namespace KOPYALA
                 Application.Run(new Form1());
             }
         }
+
+        // Mono'da adlı Mutex yalnız kendi sürecinde geçerli; orada tek örnek, süreç bitince bırakılan flock kilidiyle sağlanır.
+        private static FileStream kilit;
+        private static bool MonoTekOrnek()
+        {
+            if (Type.GetType("Mono.Runtime") == null) return true;
+            kilit = new FileStream(Path.Combine(Path.GetTempPath(), "KOPYALA_TEK_ORNEK_" + Environment.UserName + ".kilit"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+            return flock((int)kilit.SafeFileHandle.DangerousGetHandle(), 6) == 0; // LOCK_EX | LOCK_NB
+        }
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern int flock(int fd, int islem);
     }
 }

@@ -2117,7 +2117,8 @@ namespace KOPYALA
                 this.calisKul = j.HKullanici;
                 this.calisSif = j.HSifre;
                 this.calisSert = j.HSertYoksay;
-                await this.KopyalaAsync();
+                if (j.Zip) await this.ZipKlasorCalistir(j);
+                else await this.KopyalaAsync();
             }
             finally
             {

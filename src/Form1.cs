@@ -149,6 +149,7 @@ namespace KOPYALA
         private void Form1_FormClosing(object sender, FormClosingEventArgs e)
         {
             if (this.TepsiyeIn(e)) return;
+            this.tepsi?.Dispose();
             this.zamanlayici?.Stop();
             this.guncelTimer?.Stop();
             this.AyarKaydet();
@@ -2032,6 +2033,7 @@ namespace KOPYALA
         private string otoNot;
         private Timer zamanlayici;
         private Timer guncelTimer;
+        private NotifyIcon tepsi;
         private Button btnGuncelle;
         private bool calisSert;
         private bool calisDogrula;
@@ -2054,6 +2056,22 @@ namespace KOPYALA
                 YeniSurumGoster(b != null && b.NewVersion > Guncelleme.Simdiki);
             };
             guncelTimer.Start();
+            // Her 30 sn'de bir: boştaysa ve işin bir saati geldiyse işi gözetimsiz çalıştırır.
+            zamanlayici = new Timer { Interval = 30000 };
+            zamanlayici.Tick += async (s, e) =>
+            {
+                if (!this.islemde && this.cancellationTokenSource == null && this.secili != null && this.secili.Vakti(DateTime.Now))
+                    await this.IsCalistir(this.secili, oto: true);
+            };
+            zamanlayici.Start();
+            // Bildirim alanı simgesi: gizli başlatmada pencere buradan açılır.
+            components = new Container();
+            tepsi = new NotifyIcon(components) { Icon = this.Icon, Text = "KOPYALA", Visible = true };
+            tepsi.DoubleClick += (s, e) =>
+            {
+                Show();
+                Activate();
+            };
             txtSource.TextChanged += delegate
             {
                 if (!this.yukleniyor && this.secili != null)

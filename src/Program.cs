@@ -23,7 +23,7 @@ namespace KOPYALA
                 else if (args[i] == "--bekle" && i + 1 < args.Length && int.TryParse(args[i + 1], out var pid))
                 {
                     // Güncelleme yeniden başlatmasında eski örnek çıkana kadar bekle (tek örnek kilidi için).
-                    try { using (var eski = Process.GetProcessById(pid)) eski.WaitForExit(15000); } catch { }
+                    try { using (var eski = Process.GetProcessById(pid)) for (var t = 0; t < 150 && !eski.HasExited; t++) System.Threading.Thread.Sleep(100); } catch { }
                 }
             }
             // This runs after the wait, so the previous process no longer has the renamed ".eski"

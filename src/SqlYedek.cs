@@ -96,7 +96,7 @@ namespace KOPYALA
         }
 
         /// <summary>Yol ayraçlarını barındırmayan, dosya sistemi-uyumlu ad bloğu.</summary>
-        private static string DosyaAdi(string db)
+        internal static string DosyaAdi(string db)
         {
             // Invalid characters become '_', so names that differ only in such characters share a
             // prefix.

@@ -17,7 +17,7 @@ namespace KOPYALA
         /// <summary>Dosya adında geçersiz karakterler '_' olur (klasör ya da sunucu adı dosya öneki olur).</summary>
         internal static string GuvenliAd(string ad)
         {
-            return new string((ad ?? "").Select(ch => Path.GetInvalidFileNameChars().Contains(ch) ? '_' : ch).ToArray());
+            return SqlYedek.DosyaAdi(ad);
         }
 
         /// <summary>Klasörün altındaki tüm dosyalar: tam yol → zip içindeki '/' ayraçlı göreli ad (a/y.txt).</summary>
@@ -49,7 +49,6 @@ namespace KOPYALA
                     token.ThrowIfCancellationRequested();
                     sira++;
                     durum?.Invoke("Zip: " + sira + "/" + dosyalar.Count + " · " + d.Value);
-                    if (zip == null) zip = YeniParca(klasor, ad, cilt, parcalar, out akis);
                     FileStream kaynak;
                     try { kaynak = File.OpenRead(d.Key); }
                     catch (Exception ex)
@@ -59,6 +58,7 @@ namespace KOPYALA
                     }
                     using (kaynak)
                     {
+                        if (zip == null) zip = YeniParca(klasor, ad, cilt, parcalar, out akis);
                         zip.PutNextEntry(new ZipEntry(d.Value) { DateTime = File.GetLastWriteTime(d.Key), Size = kaynak.Length });
                         kaynak.CopyTo(zip, 81920);
                         zip.CloseEntry();

@@ -287,12 +287,12 @@ internal sealed class SftpUzak : IUzak {
                         int i = satir.IndexOf('=');
                         // Lines are "host:port=KeyName base64". A later line overrides an earlier
                         // one, and lines without a key before "=" are ignored. A read failure
-                        // leaves the set empty, so the server is treated as first seen.
+                        // aborts Connect, since the pinned key could not be checked.
                         if (i > 0) { kayitli[satir.Substring(0, i)] = satir.Substring(i + 1); }
                     }
                 }
             }
-            catch { }
+            catch (Exception ex) { throw new InvalidOperationException("Bilinen sunucu anahtarları okunamadı (" + ex.Message + "). Güvenlik için bağlanılmadı.", ex); }
             string onceki;
             if (kayitli.TryGetValue(anahtar, out onceki)) {
                 // Throwing inside the handler aborts Connect, so no session is opened with a

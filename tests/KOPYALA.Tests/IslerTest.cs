@@ -186,6 +186,16 @@ namespace KOPYALA.Tests
                 File.WriteAllText(anahtarlar, "127.0.0.1:2222=ssh-ed25519 AAAAAAAAAAAAAAAAAAAAAA==\n");
                 u.Baslat();
                 Uygulama.Bekle(() => u.Gunluk().Contains("anahtarı değişmiş"), 30, "the refused key in the journal");
+
+                // A key file that can't be read (here held locked) refuses the server as well.
+                Environment.SetEnvironmentVariable("KOPYALA_AYARDIZIN", u.AyarDizin);
+                try
+                {
+                    using (new FileStream(anahtarlar, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                    using (var uzak = Uzak.Open("sftp://127.0.0.1:2222/home/kopyalatest/" + ad, "kopyalatest", Environment.GetEnvironmentVariable("KOPYALA_TEST_SFTP_SIFRE"), false))
+                        Assert.Contains("okunamadı", Assert.ThrowsAny<Exception>(() => uzak.Dene()).Message);
+                }
+                finally { Environment.SetEnvironmentVariable("KOPYALA_AYARDIZIN", null); }
             }
         }
 

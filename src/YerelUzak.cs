@@ -11,9 +11,9 @@ internal sealed class YerelUzak : IUzak {
     private readonly bool tamDogrula;
     /// <summary>
     /// Trailing separators are trimmed so Path.Combine joins cleanly, e.g. "D:\Yedek\" becomes
-    /// "D:\Yedek".
+    /// "D:\Yedek"; a root such as "D:\" keeps its separator.
     /// </summary>
-    public YerelUzak(string kok, bool tamDogrula) { this.kok = kok.TrimEnd('\\', '/'); this.tamDogrula = tamDogrula; }
+    public YerelUzak(string kok, bool tamDogrula) { this.kok = Path.GetPathRoot(kok) == kok ? kok : kok.TrimEnd('\\', '/'); this.tamDogrula = tamDogrula; }
     public bool ZamanKorunur { get { return true; } }
 
     private string Yol(string goreli) {

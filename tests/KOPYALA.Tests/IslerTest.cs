@@ -111,6 +111,17 @@ namespace KOPYALA.Tests
                 Assert.True(File.Exists(u.Yol("hedef/fazla.txt")));
                 Assert.False(Directory.Exists(u.Yol("hedef/LBSLOAD")));
                 Assert.Empty(Directory.GetFiles(u.Yol("hedef"), "*.kopyala4.tmp", SearchOption.AllDirectories));
+
+                // A root target keeps its separator, so the file lands in the root itself.
+                var kokDosya = "/" + Path.GetFileName(u.Dizin) + ".txt";
+                u.Dosya("kok/" + Path.GetFileName(kokDosya), "kok");
+                u.Is(new Job { Kaynak = u.Yol("kok"), Hedef = "/" });
+                try
+                {
+                    u.Calistir();
+                    Assert.Equal("kok", File.ReadAllText(kokDosya));
+                }
+                finally { File.Delete(kokDosya); }
             }
         }
 

@@ -2135,6 +2135,7 @@ namespace KOPYALA
                 this.calisKul = j.HKullanici;
                 this.calisSif = j.HSifre;
                 this.calisSert = j.HSertYoksay;
+                this.calisDogrula = j.Dogrula;
                 if (j.Zip) await this.ZipKlasorCalistir(j);
                 else await this.KopyalaAsync();
             }

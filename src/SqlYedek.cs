@@ -173,7 +173,7 @@ namespace KOPYALA
                         // backup never removes older copies.
                         Temizle(j, db, s);
                     }
-                    catch (OperationCanceledException) { throw; }
+                    catch (OperationCanceledException) { try { if (File.Exists(dosya)) File.Delete(dosya); } catch { } throw; }
                     catch (Exception ex)
                     {
                         // A partial or unverified file is removed so it is never mistaken for a

@@ -19,7 +19,7 @@ trap bitir EXIT
 export XDG_CONFIG_HOME=$d/xdg
 
 exec 3>"$d/ekran"
-Xvfb -displayfd 3 -screen 0 1024x768x24 -nolisten tcp >/dev/null 2>&1 & pids+=($!)
+Xvfb -displayfd 3 -screen 0 1024x768x24 -nolisten tcp -noreset >/dev/null 2>&1 & pids+=($!)
 for _ in $(seq 50); do [ -s "$d/ekran" ] && break; sleep 0.2; done
 export DISPLAY=:$(head -1 "$d/ekran")
 for _ in $(seq 50); do xdotool getdisplaygeometry >/dev/null 2>&1 && break; sleep 0.2; done

@@ -2240,7 +2240,7 @@ namespace KOPYALA
         private static bool Atlanacak(string ad)
         {
             // Applies to both file and folder names during the count.
-            return ad.Equals("LBSLOAD", StringComparison.OrdinalIgnoreCase) || ad.EndsWith(".kopyala4.tmp", StringComparison.OrdinalIgnoreCase);
+            return ad.Equals("LBSLOAD", StringComparison.OrdinalIgnoreCase) || ad.EndsWith(Uzak.GeciciUzanti, StringComparison.OrdinalIgnoreCase);
         }
 
         // Hedefte olmayan, boyutu ya da zamanı farklı dosyaları sayar ve yükleme listesine ekler

@@ -34,7 +34,7 @@ internal sealed class YerelUzak : IUzak {
         string hedef = Yol(goreli);
         // The temporary suffix must match the one Fazlalar skips, or half-finished copies would be
         // listed as extra files.
-        string gecici = hedef + ".kopyala4.tmp";
+        string gecici = hedef + Uzak.GeciciUzanti;
         Directory.CreateDirectory(Path.GetDirectoryName(hedef));    // üst klasör henüz olmayabilir
         try {
             // File.Delete fails on a read-only file, so the attributes are reset first.
@@ -82,7 +82,7 @@ internal sealed class YerelUzak : IUzak {
         Directory.CreateDirectory(yol);
         // The test file carries the temporary suffix, so a leftover from a failed delete is
         // skipped by Fazlalar.
-        string t = Path.Combine(yol, ".kopyala4_dene.kopyala4.tmp");
+        string t = Path.Combine(yol, ".kopyala4_dene" + Uzak.GeciciUzanti);
         File.WriteAllText(t, "dene");
         File.Delete(t);
     }
@@ -100,7 +100,7 @@ internal sealed class YerelUzak : IUzak {
         if (!Directory.Exists(hedef)) { return; }
         foreach (string h in Directory.GetFiles(hedef)) {
             string ad = Path.GetFileName(h);
-            if (Atlanacak(ad) || ad.EndsWith(".kopyala4.tmp", StringComparison.OrdinalIgnoreCase)) { continue; }
+            if (Atlanacak(ad) || ad.EndsWith(Uzak.GeciciUzanti, StringComparison.OrdinalIgnoreCase)) { continue; }
             if (!File.Exists(Path.Combine(kaynak, ad))) { lock (fazla) { fazla.Add(h); } }
         }
         foreach (string h in Directory.GetDirectories(hedef)) {

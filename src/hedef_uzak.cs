@@ -159,7 +159,7 @@ internal sealed class FtpUzak : IUzak {
         // "a/b.bak" gives "a". A bare "b.bak" gives "" and no folder is created.
         string ustGoreli = Path.GetDirectoryName(goreli.Replace('/', '\\'));
         if (!string.IsNullOrEmpty(ustGoreli)) { KlasorAc(ustGoreli); }
-        string gecici = goreli + ".kopyala4.tmp";
+        string gecici = goreli + Uzak.GeciciUzanti;
         long kb = new FileInfo(yerelDosya).Length;
         FtpWebRequest r = Istek(gecici, WebRequestMethods.Ftp.UploadFile);
         using (FileStream f = File.OpenRead(yerelDosya)) {
@@ -357,7 +357,7 @@ internal sealed class SftpUzak : IUzak {
         // A null or empty parent still ensures the base path itself exists.
         KlasorAc(ustGoreli ?? "");
         string yol = Yol(goreli);
-        string gecici = yol + ".kopyala4.tmp";
+        string gecici = yol + Uzak.GeciciUzanti;
         long kb = new FileInfo(yerelDosya).Length;
         using (FileStream f = File.OpenRead(yerelDosya)) { c.UploadFile(f, gecici, true); }
         if (c.GetAttributes(gecici).Size != kb) { try { c.DeleteFile(gecici); } catch { } throw new IOException("Hedefteki dosyanın boyutu kaynakla aynı değil (" + goreli + ")."); }

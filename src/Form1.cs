@@ -391,7 +391,7 @@ namespace KOPYALA
             // The silent connect targets only the share root, never the subfolder. The typed path
             // is checked again afterwards, because the share may open while the folder is missing.
             int kod = SessizBaglan(@"\\" + bilgisayar + @"\" + paylasim);
-            if (kod == 0)
+            if (kod == ERROR_SUCCESS)
             {
                 if (VarMi(yol))
                 {
@@ -2351,7 +2351,7 @@ namespace KOPYALA
                 int done = tamam ? Interlocked.Increment(ref this.copiedFiles) + this.failedFiles : Interlocked.Increment(ref this.failedFiles) + this.copiedFiles;
                 // Worked example: 37 of 200 files done gives 18 (truncated, not rounded). With
                 // totalFiles 0 it reports 100.
-                int yuzde = this.totalFiles > 0 ? (int)((double)done / (double)this.totalFiles * 100.0) : 100;
+                int yuzde = this.totalFiles > 0 ? (int)((double)done / this.totalFiles * 100.0) : 100;
                 // Invoke blocks the worker until the UI has drawn the new percentage.
                 this.Invoke(new MethodInvoker(() => this.UpdateProgress(yuzde)));
             }

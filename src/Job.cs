@@ -161,42 +161,42 @@ namespace KOPYALA
         /// Unknown keys are ignored and missing keys keep their defaults, so lines written with
         /// fewer keys still load.
         /// </summary>
-        public static Job Parse(string deger)
+        public static Job Parse(string satir)
         {
             var job = new Job();
-            foreach (var a in deger.Split('&'))
+            foreach (var a in satir.Split('&'))
             {
                 var esit = a.IndexOf('=');
                 // Pieces with no '=' or an empty key are skipped.
                 if (esit <= 0) continue;
                 var anahtar = a.Substring(0, esit);
-                var deger2 = D(a.Substring(esit + 1));
+                var deger = D(a.Substring(esit + 1));
                 switch (anahtar)
                 {
-                    case "tur": job.Kind = deger2 == Sql ? Sql : Klasor; break;
-                    case "kaynak": job.Kaynak = deger2; break;
-                    case "hedef": job.Hedef = deger2; break;
-                    case "saatler": job.Saatler = deger2; break;
+                    case "tur": job.Kind = deger == Sql ? Sql : Klasor; break;
+                    case "kaynak": job.Kaynak = deger; break;
+                    case "hedef": job.Hedef = deger; break;
+                    case "saatler": job.Saatler = deger; break;
                     case "son":
-                        if (DateTime.TryParseExact(deger2, "yyyyMMddHHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var son)) job.LastRun = son;
+                        if (DateTime.TryParseExact(deger, "yyyyMMddHHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var son)) job.LastRun = son;
                         break;
-                    case "sonuc": job.Sonuc = deger2; break;
-                    case "hk": job.HKullanici = deger2; break;
-                    case "hs": job.HSifre = SifreCoz(deger2); break;
-                    case "hsert": job.HSertYoksay = deger2 == "1"; break;
-                    case "sqls": job.SqlSunucu = deger2; break;
-                    case "sqlk": job.SqlKullanici = deger2; break;
-                    case "sqlp": job.SqlSifre = SifreCoz(deger2); break;
+                    case "sonuc": job.Sonuc = deger; break;
+                    case "hk": job.HKullanici = deger; break;
+                    case "hs": job.HSifre = SifreCoz(deger); break;
+                    case "hsert": job.HSertYoksay = deger == "1"; break;
+                    case "sqls": job.SqlSunucu = deger; break;
+                    case "sqlk": job.SqlKullanici = deger; break;
+                    case "sqlp": job.SqlSifre = SifreCoz(deger); break;
                     // An empty database list becomes "*", meaning all user databases.
-                    case "sqldb": job.SqlDb = deger2.Length == 0 ? "*" : deger2; break;
+                    case "sqldb": job.SqlDb = deger.Length == 0 ? "*" : deger; break;
                     // Negative values are clamped to 0. A Saklama of 0 turns off deletion of old
                     // backups.
-                    case "saklama": if (int.TryParse(deger2, out var g)) job.Saklama = Math.Max(0, g); break;
-                    case "dogrula": job.Dogrula = deger2 == "1"; break;
-                    case "zip": job.Zip = deger2 == "1"; break;
-                    case "sikistir": job.Sikistir = deger2 == "1"; break;
-                    case "cilt": if (int.TryParse(deger2, out var ciltMB)) job.CiltMB = Math.Max(0, ciltMB); break;
-                    case "gonder": job.Gonder = deger2; break;
+                    case "saklama": if (int.TryParse(deger, out var g)) job.Saklama = Math.Max(0, g); break;
+                    case "dogrula": job.Dogrula = deger == "1"; break;
+                    case "zip": job.Zip = deger == "1"; break;
+                    case "sikistir": job.Sikistir = deger == "1"; break;
+                    case "cilt": if (int.TryParse(deger, out var ciltMB)) job.CiltMB = Math.Max(0, ciltMB); break;
+                    case "gonder": job.Gonder = deger; break;
                 }
             }
             return job;

@@ -317,7 +317,7 @@ namespace KOPYALA
             bool baglan = (girilenIp || ip.Length > 0) && SmbAcik(hedef);
             if (girilenIp)
                 ad = AdBul(hedef, rtt != null || baglan);
-            string yayla =
+            string ozet =
                 (ad.Length > 0 ? ad : "ad bulunamadı")
                 + " → "
                 + (ip.Length > 0 ? ip : "IP bulunamadı")
@@ -328,7 +328,7 @@ namespace KOPYALA
             {
                 so.Bilgi =
                     "❌ "
-                    + yayla
+                    + ozet
                     + " · '"
                     + bilgisayar
                     + "' adlı bilgisayar bulunamadı (ağda yok, kapalı ya da adı yanlış)";
@@ -340,7 +340,7 @@ namespace KOPYALA
             {
                 so.Bilgi =
                     "❌ "
-                    + yayla
+                    + ozet
                     + " · "
                     + (rtt != null
                         ? "bilgisayara ulaşılıyor ama dosya paylaşımı (SMB 445) kapalı ya da güvenlik duvarı engelliyor"
@@ -353,7 +353,7 @@ namespace KOPYALA
             if (VarMi(yol))
             {
                 so.KopyaYolu = yol;
-                so.Bilgi = "🖥 " + yayla;
+                so.Bilgi = "🖥 " + ozet;
                 return so;
             }
 
@@ -380,7 +380,7 @@ namespace KOPYALA
                 if (VarMi(deneme))
                 {
                     so.KopyaYolu = deneme;
-                    so.Bilgi = "🖥 " + yayla + " · yazılan yolla erişilemedi, " + y.tanim + " kopyalanacak";
+                    so.Bilgi = "🖥 " + ozet + " · yazılan yolla erişilemedi, " + y.tanim + " kopyalanacak";
                     so.Renk = Color.DarkOrange;
                     return so;
                 }
@@ -397,13 +397,13 @@ namespace KOPYALA
                 {
                     so.KopyaYolu = yol;
                     so.Renk = Color.DarkGreen;
-                    so.Bilgi = "🖥 " + yayla;
+                    so.Bilgi = "🖥 " + ozet;
                     return so;
                 }
-                so.Bilgi = "❌ " + yayla + " · paylaşım açık ama klasör yok: " + digerKlasor;
+                so.Bilgi = "❌ " + ozet + " · paylaşım açık ama klasör yok: " + digerKlasor;
                 return so;
             }
-            so.Bilgi = "❌ " + yayla + " · " + HataNedeni(kod, paylasim, rtt != null);
+            so.Bilgi = "❌ " + ozet + " · " + HataNedeni(kod, paylasim, rtt != null);
             return so;
         }
 
@@ -671,7 +671,7 @@ namespace KOPYALA
                 {
                     string adi = "";
                     bool yavasMi = false;
-                    bool hizliMi = false;
+                    bool hizUyarisi = false;
                     // Speed is in bits per second; 1000000000 gives 1000 Mbps.
                     long hizMbps = aktif.Speed / 1000000L;
                     if (aktif.NetworkInterfaceType == NetworkInterfaceType.Wireless80211)
@@ -682,7 +682,7 @@ namespace KOPYALA
                         yavasMi = true;
                         if (hizMbps < 1000L)
                         {
-                            hizliMi = true;
+                            hizUyarisi = true;
                         }
                     }
                     else if (aktif.NetworkInterfaceType == NetworkInterfaceType.Ethernet)
@@ -694,14 +694,14 @@ namespace KOPYALA
                         }
                         if (hizMbps < 1000L)
                         {
-                            hizliMi = true;
+                            hizUyarisi = true;
                         }
                     }
                     else if (aktif.NetworkInterfaceType == NetworkInterfaceType.Ppp)
                     {
                         adi = "📱 Mobil Bağlantı";
                         yavasMi = true;
-                        hizliMi = true;
+                        hizUyarisi = true;
                     }
                     else
                     {
@@ -722,9 +722,9 @@ namespace KOPYALA
                         this.lblNetworkInfo.ForeColor = Color.White;
                         this.blinkTimer.Stop();
                     }
-                    // The dialog needs both the caller's request and the hizliMi condition: under
+                    // The dialog needs both the caller's request and the hizUyarisi condition: under
                     // 1000 Mbps, or any PPP link.
-                    if (showWarning && hizliMi)
+                    if (showWarning && hizUyarisi)
                     {
                         string mesaj = "";
                         if (aktif.NetworkInterfaceType == NetworkInterfaceType.Wireless80211)
@@ -1406,17 +1406,17 @@ namespace KOPYALA
             var gunluk = new Gunluk { Baslangic = DateTime.Now, Kaynak = j.KaynakGosterim, YazilanKaynak = "", Hedef = j.Hedef };
             IsBasla("SQL yedek başlıyor...");
             CancellationToken token = this.cancellationTokenSource.Token;
-            SqlYedek.Sonuc sonu = null;
+            SqlYedek.Sonuc sonuc = null;
             bool gonder = false;
             string zipOnek = "SQL_" + Zip.GuvenliAd(j.SqlSunucu);
             try
             {
-                sonu = await Task.Run(() => SqlYedek.Calistir(j, (m, p) => this.DurumYaz(m, p), token), token);
+                sonuc = await Task.Run(() => SqlYedek.Calistir(j, (m, p) => this.DurumYaz(m, p), token), token);
 
-                if (j.Zip && sonu.Dosyalar.Count > 0)
+                if (j.Zip && sonuc.Dosyalar.Count > 0)
                 {
                     // .bak dosyaları zip'lenir; zip hatasız olursa .bak'lar silinir
-                    var liste = sonu.Dosyalar.Select(f => new KeyValuePair<string, string>(f, Path.GetFileName(f))).ToList();
+                    var liste = sonuc.Dosyalar.Select(f => new KeyValuePair<string, string>(f, Path.GetFileName(f))).ToList();
                     string zipAd = zipOnek + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
                     long cilt = j.CiltMB * 1024L * 1024L;
                     var hatalar = new List<string>();
@@ -1430,13 +1430,13 @@ namespace KOPYALA
                     // the zip errors join the backup errors.
                     if (hatalar.Count == 0)
                     {
-                        foreach (string dosya in sonu.Dosyalar)
+                        foreach (string dosya in sonuc.Dosyalar)
                             try { File.Delete(dosya); } catch { }
                     }
                     else
                         foreach (string h in hatalar)
-                            sonu.Hatalar.Add(h);
-                    sonu.Satirlar.Add("Zip: " + zipAd + " · " + parcalar.Count + (parcalar.Count > 1 ? " cilt" : " dosya") + " · " + SqlYedek.BoyutYaz(parcalar.Sum(p => new FileInfo(p).Length)));
+                            sonuc.Hatalar.Add(h);
+                    sonuc.Satirlar.Add("Zip: " + zipAd + " · " + parcalar.Count + (parcalar.Count > 1 ? " cilt" : " dosya") + " · " + SqlYedek.BoyutYaz(parcalar.Sum(p => new FileInfo(p).Length)));
                     // Local retention uses the same condition: it runs only with a positive
                     // Saklama and an error-free zip.
                     if (j.Saklama > 0 && hatalar.Count == 0)
@@ -1445,22 +1445,22 @@ namespace KOPYALA
                         foreach (string ad in eski)
                             try { File.Delete(Path.Combine(j.Hedef.Trim(), ad)); } catch { }
                         if (eski.Count > 0)
-                            sonu.Satirlar.Add("Yedek klasöründe " + eski.Count + " eski zip dosyası silindi");
+                            sonuc.Satirlar.Add("Yedek klasöründe " + eski.Count + " eski zip dosyası silindi");
                     }
                 }
 
-                copiedFiles = sonu.Basarili;
-                failedFiles = sonu.Hatalar.Count;
-                kopyaBoyutu = sonu.Boyut;
-                foreach (string s in sonu.Satirlar) kopyalananlar.Add(s);
-                foreach (string s in sonu.Hatalar) errorLog.Add(s);
-                gunluk.Sonuc = sonu.Ozet;
-                sonSonuc = sonu.Ozet;
-                lblStatus.Text = (sonu.Hatalar.Count > 0 ? "⚠ " : "✅ ") + sonu.Ozet + (sonu.Hatalar.Count > 0 ? "\n" + sonu.Hatalar[0] : "");
-                lblStatus.ForeColor = sonu.Hatalar.Count > 0 ? Color.DarkOrange : Color.DarkGreen;
+                copiedFiles = sonuc.Basarili;
+                failedFiles = sonuc.Hatalar.Count;
+                kopyaBoyutu = sonuc.Boyut;
+                foreach (string s in sonuc.Satirlar) kopyalananlar.Add(s);
+                foreach (string s in sonuc.Hatalar) errorLog.Add(s);
+                gunluk.Sonuc = sonuc.Ozet;
+                sonSonuc = sonuc.Ozet;
+                lblStatus.Text = (sonuc.Hatalar.Count > 0 ? "⚠ " : "✅ ") + sonuc.Ozet + (sonuc.Hatalar.Count > 0 ? "\n" + sonuc.Hatalar[0] : "");
+                lblStatus.ForeColor = sonuc.Hatalar.Count > 0 ? Color.DarkOrange : Color.DarkGreen;
                 UpdateProgress(100);
                 // Sending runs only with a send target and at least one successful backup.
-                gonder = j.Gonder.Length > 0 && sonu.Basarili > 0;
+                gonder = j.Gonder.Length > 0 && sonuc.Basarili > 0;
             }
             catch (OperationCanceledException)
             {
@@ -1483,7 +1483,7 @@ namespace KOPYALA
             }
             if (!gonder)
                 return;
-            string yedekOzet = sonu.Ozet;
+            string yedekOzet = sonuc.Ozet;
             this.calisKaynak = j.Hedef;
             this.calisHedef = j.Gonder;
             this.calisKul = j.HKullanici;
@@ -1497,7 +1497,7 @@ namespace KOPYALA
             await KopyalaAsync();
             // Same precedence as in the zip path: sonSonuc is used unchanged when set, and otoNot
             // is appended only to the "yapılmadı" fallback.
-            string jy = this.sonSonuc ?? "yapılmadı" + (otoNot != null ? " (" + otoNot + ")" : "");
+            string gonderme = this.sonSonuc ?? "yapılmadı" + (otoNot != null ? " (" + otoNot + ")" : "");
             string not = "";
             if (kopyaTamam && j.Saklama > 0)
             {
@@ -1505,7 +1505,7 @@ namespace KOPYALA
                 {
                     // Without zipping, old files are matched by per-database prefixes; with
                     // zipping, by the single zip prefix.
-                    var onekler = !j.Zip ? SqlYedek.DbOnekleri(j, sonu) : new List<string> { zipOnek };
+                    var onekler = !j.Zip ? SqlYedek.DbOnekleri(j, sonuc) : new List<string> { zipOnek };
                     int silinen = await HedefSaklamaAsync(j, j.Gonder, onekler);
                     if (silinen > 0)
                         not = " · hedefte " + silinen + " eski yedek dosyası silindi";
@@ -1515,7 +1515,7 @@ namespace KOPYALA
                     not = " · hedefte eski yedekler silinemedi: " + ex.Message.Replace("\n", " ");
                 }
             }
-            this.sonSonuc = yedekOzet + " → gönderme: " + jy + not;
+            this.sonSonuc = yedekOzet + " → gönderme: " + gonderme + not;
         }
 
         private void SayimDurumu(string klasor)

@@ -1296,8 +1296,7 @@ namespace KOPYALA
                 // CiltMB is turned into bytes; 100 gives 104857600.
                 long cilt = j.CiltMB * 1024L * 1024L;
                 string kaynakYolu = sonuc.KopyaYolu;
-                List<string> parc = await Task.Run(() => Zip.ZipYap(Zip.KlasorDosyalari(kaynakYolu), staging, zipAd, cilt, token, m => DurumYaz(m, -1), zipHata), token);
-                parcalar = parc;
+                parcalar = await Task.Run(() => Zip.ZipYap(Zip.KlasorDosyalari(kaynakYolu), staging, zipAd, cilt, token, m => DurumYaz(m, -1), zipHata), token);
                 if (j.Dogrula)
                 {
                     DurumYaz("Zip doğrulanıyor...", -1);
@@ -1483,7 +1482,6 @@ namespace KOPYALA
             }
             if (!gonder)
                 return;
-            string yedekOzet = sonuc.Ozet;
             this.calisKaynak = j.Hedef;
             this.calisHedef = j.Gonder;
             this.calisKul = j.HKullanici;
@@ -1515,7 +1513,7 @@ namespace KOPYALA
                     not = " · hedefte eski yedekler silinemedi: " + ex.Message.Replace("\n", " ");
                 }
             }
-            this.sonSonuc = yedekOzet + " → gönderme: " + gonderme + not;
+            this.sonSonuc = sonuc.Ozet + " → gönderme: " + gonderme + not;
         }
 
         private void SayimDurumu(string klasor)
@@ -1527,11 +1525,9 @@ namespace KOPYALA
                 return;
             }
             this.sonSayimYazi = DateTime.Now;
-            int taranan = this.taranan;
-            int kalan = this.uzakListe.Count;
             this.DurumYaz(
-                "Dosyalar sayılıyor... " + taranan
-                    + " dosya karşılaştırıldı · " + kalan + " yüklenecek"
+                "Dosyalar sayılıyor... " + this.taranan
+                    + " dosya karşılaştırıldı · " + this.uzakListe.Count + " yüklenecek"
                     + (klasor.Length > 0 ? "  (" + klasor + ")" : ""),
                 -1
             );

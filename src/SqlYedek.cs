@@ -173,12 +173,12 @@ namespace KOPYALA
                         // backup never removes older copies.
                         Temizle(j, db, s);
                     }
-                    catch (OperationCanceledException) { try { if (File.Exists(dosya)) File.Delete(dosya); } catch { } throw; }
                     catch (Exception ex)
                     {
                         // A partial or unverified file is removed so it is never mistaken for a
-                        // good backup.
+                        // good backup; a cancel then goes on up.
                         try { if (File.Exists(dosya)) File.Delete(dosya); } catch { }
+                        if (ex is OperationCanceledException) throw;
                         var mesaj = db + ": " + ex.Message.Replace("\r", " ").Replace("\n", " ");
                         // This is only a text match for access-denied errors; it adds a hint about
                         // folder permissions.
